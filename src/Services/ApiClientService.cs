@@ -386,7 +386,7 @@ namespace PlcAnalyzer.Services
         /// <summary>
         /// 一括でデバイスの最新値を取得
         /// </summary>
-        public List<DeviceData> GetLatestDeviceDataBatch(List<(string DeviceType, string Address)> devices)
+        public List<DeviceData> GetLatestDeviceDataBatch(List<(string deviceType, string deviceAddress)> devices)
         {
             var result = new List<DeviceData>();
             // Devices are fetched one after another; failed ones are left out, so result indexes
@@ -443,7 +443,7 @@ namespace PlcAnalyzer.Services
         /// <summary>
         /// 平均値と標準偏差（同期）
         /// </summary>
-        public (double mean, double stdDev, int count)? GetDeviceMeanAndStdDev(
+        public (double mean, double stdDev, int sampleCount)? GetDeviceMeanAndStdDev(
             string deviceType, string deviceAddress, int periodHours)
         {
             var end = DateTime.Now;
@@ -466,7 +466,7 @@ namespace PlcAnalyzer.Services
         /// <summary>
         /// 統計的異常検知（ベースライン vs現在、同期）
         /// </summary>
-        public (bool isAbnormal, double? sigma, double? mean, double? stdDev)? CheckStatisticalAnomaly(
+        public (bool isAnomaly, double? zScore, double? mean, double? stdDev)? CheckStatisticalAnomaly(
             string deviceType, string deviceAddress,
             int periodHours, double sigmaMultiplier)
         {

@@ -17,7 +17,7 @@ public interface IDeviceDataProvider
     /// <summary>
     /// 複数デバイスの最新値を一括取得
     /// </summary>
-    List<DeviceData> GetLatestDeviceDataBatch(List<(string DeviceType, string DeviceAddress)> devices);
+    List<DeviceData> GetLatestDeviceDataBatch(List<(string deviceType, string deviceAddress)> devices);
 
     /// <summary>
     /// 指定デバイスの時系列データを取得
@@ -32,11 +32,11 @@ public interface IDeviceDataProvider
     /// <summary>
     /// デバイス値の統計情報（平均・標準偏差）を計算
     /// </summary>
-    (double Mean, double StdDev, int Count)? GetDeviceMeanAndStdDev(string deviceType, string deviceAddress, int periodHours);
+    (double mean, double stdDev, int sampleCount)? GetDeviceMeanAndStdDev(string deviceType, string deviceAddress, int periodHours);
 
     /// <summary>
     /// デバイスの異常推移を検出（平均±Nσを超えた値）
     /// </summary>
-    (bool IsAnomaly, double? CurrentValue, double? Mean, double? StdDev)? CheckStatisticalAnomaly(
+    (bool isAnomaly, double? zScore, double? mean, double? stdDev)? CheckStatisticalAnomaly(
         string deviceType, string deviceAddress, int periodHours, double sigmaMultiplier);
 }

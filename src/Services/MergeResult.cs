@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Data.SQLite;
 using PlcAnalyzer.Models;
-using PlcAnalyzer.Utils;
 
 namespace PlcAnalyzer.Services
 {
