@@ -20,6 +20,7 @@ public partial class MainWindow : Window
         var args = Environment.GetCommandLineArgs();
         DataFolderTextBox.Text = args.Length > 1 ? args[1] : Directory.GetCurrentDirectory();
         _settingsDatabaseService.InitializeDatabase();
+        AlertViewHost.Content = new AlertSettingsView(_settingsDatabaseService, CreateDeviceDataProvider);
     }
 
     private string DataFolder => DataFolderTextBox.Text;
@@ -27,6 +28,9 @@ public partial class MainWindow : Window
     private bool IsRemoteMode => RemoteModeCheckBox.IsChecked == true && _apiClientService?.IsConnected == true;
 
     private DatabaseService CreateDatabaseService() => new DatabaseService(DataFolder, true);
+
+    private IDeviceDataProvider CreateDeviceDataProvider() =>
+        IsRemoteMode ? _apiClientService! : new DeviceDataService(CreateDatabaseService());
 
     private async void ConnectButton_Click(object sender, RoutedEventArgs e)
     {
