@@ -73,7 +73,7 @@ namespace PlcAnalyzer.Database
             // on every call, so files added after construction are picked up.
             if (File.Exists(xFile))
             {
-                // Every connection from this class is opened read-only.
+                // Connections from GetConnection are opened read-only; only InitializeSchema writes.
                 return new SQLiteConnection($"Data Source={xFile};Version=3;Read Only=True;");
             }
             
@@ -487,7 +487,8 @@ namespace PlcAnalyzer.Database
                 throw new FileNotFoundException($"データベースファイルが見つかりません: {_databasePath}");
             }
 
-            using var connection = GetConnection(dbFile);
+            // テーブルを作成するため、この接続だけは読み書き可能で開く
+            using var connection = new SQLiteConnection($"Data Source={dbFile};Version=3;");
             connection.Open();
 
             // ★ AlertRulesテーブル作成

@@ -18,10 +18,10 @@ namespace PlcAnalyzer.Services
         /// </summary>
         private readonly Dictionary<int, DateTime> _lastAlertTime = new Dictionary<int, DateTime>();
         /// <summary>
-        /// Fixed at construction. A repeat trigger within this span after a recorded alert is
-        /// marked Suppressed rather than logged again.
+        /// Five minutes unless SetCooldown changes it. A repeat trigger within this span after a
+        /// recorded alert is marked Suppressed rather than logged again.
         /// </summary>
-        private readonly TimeSpan _alertCooldown = TimeSpan.FromMinutes(5); // デフォルト5分
+        private TimeSpan _alertCooldown = TimeSpan.FromMinutes(5); // デフォルト5分
 
         /// <summary>
         /// Evaluates alert rules against the latest device values, applies the per-rule cooldown
@@ -388,7 +388,7 @@ namespace PlcAnalyzer.Services
         /// </summary>
         public void SetCooldown(TimeSpan cooldown)
         {
-            // プロパティ初期化時に設定済みなので、ここでは何もしない
+            _alertCooldown = cooldown;
         }
     }
 

@@ -162,9 +162,9 @@ namespace PlcAnalyzer.Services
                 var fileName = Path.GetFileName(file);
 
                 // デバイスタイプでフィルタ
-                if (deviceTypes.Contains("X") && fileName.Contains("_X.db"))
+                if (deviceTypes.Contains("X") && (fileName.Contains("_X_") || fileName.Contains("_X.db")))
                     result.Add(file);
-                else if (deviceTypes.Contains("Y") && fileName.Contains("_Y.db"))
+                else if (deviceTypes.Contains("Y") && (fileName.Contains("_Y_") || fileName.Contains("_Y.db")))
                     result.Add(file);
                 else if (deviceTypes.Contains("B") && (fileName.Contains("_B_") || fileName.Contains("_B.db")))
                     result.Add(file);
@@ -326,11 +326,14 @@ namespace PlcAnalyzer.Services
         {
             await Task.Run(() =>
             {
-                // This list covers every device table, not just the selected types.
                 var tables = new[] { "Plc_X", "Plc_Y", "Plc_B", "Plc_M", "Plc_L", "Plc_W", "Plc_D", "Plc_ZR" };
 
                 foreach (var table in tables)
                 {
+                    // 選択されていないデバイスタイプのテーブルは作成されていないのでスキップ
+                    if (!_currentOptions.DeviceTypes.Contains(table.Replace("Plc_", "")))
+                        continue;
+
                     ExecuteNonQuery(conn, $"CREATE INDEX IF NOT EXISTS IX_{table}_Time ON {table} (SampleTime)");
                     ExecuteNonQuery(conn, $"CREATE INDEX IF NOT EXISTS IX_{table}_Range ON {table} (StartAddress, EndAddress)");
 
@@ -607,7 +610,7 @@ namespace PlcAnalyzer.Services
             await Task.Run(() =>
             {
                 // PlcAnalyzerSettings.db からアラートルールとログを取得
-                var settingsDbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PlcAnalyzerSettings.db");
+                var settingsDbPath = SettingsDatabaseService.GetDefaultDatabasePath();
                 if (!File.Exists(settingsDbPath))
                     return;
 

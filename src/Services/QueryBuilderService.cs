@@ -429,10 +429,10 @@ namespace PlcAnalyzer.Services
                     maxTimeRangeSeconds = searchParams.ValueConditions.Max(c => c.TimeRangeSeconds);
                     validExactTimes = GetValidExactTimesMultiDb(searchParams);
                     
-                    if (validExactTimes.Count == 0)
+                    if (validExactTimes.Count == 0 && maxTimeRangeSeconds == 0)
                     {
-                        // An empty intersection means no row can pass, so no device file is
-                        // opened.
+                        // Without a time range, an empty intersection means no row can pass, so
+                        // no device file is opened.
                         return dataTable; // 条件を満たすレコードがない
                     }
                     
@@ -1196,8 +1196,7 @@ namespace PlcAnalyzer.Services
                         _ => "="
                     };
                     var timeRangeStr = condition.TimeRangeSeconds > 0 ? $" (±{condition.TimeRangeSeconds}秒以内)" : " (同時刻)";
-                    // The condition address is always printed in hex.
-                    sb.AppendLine($"  {condition.DeviceType}{condition.Address:X} {opStr} {condition.Value}{timeRangeStr}");
+                    sb.AppendLine($"  {condition.DeviceType}{FormatAddress(condition.DeviceType, condition.Address)} {opStr} {condition.Value}{timeRangeStr}");
                 }
                 sb.AppendLine();
             }

@@ -6,21 +6,29 @@ namespace PlcAnalyzer.Tests;
 
 public class AlertTests
 {
+    private static AlertRule AboveRule(double threshold) => new()
+    {
+        RuleName = "D100上限", DeviceType = "D", DeviceAddress = "100",
+        ConditionType = ConditionType.ThresholdAbove, ThresholdValue = threshold, IsEnabled = true
+    };
+
+    /// <summary>データフォルダの DeviceDataService と設定DBのログで評価エンジンを組み立てる</summary>
+    private static AlertEvaluationEngine Engine(LogFolder folder, out SettingsDatabaseService settings)
+    {
+        settings = new SettingsDatabaseService(folder.File("settings.db"));
+        settings.InitializeDatabase();
+        return new AlertEvaluationEngine(new DeviceDataService(new DatabaseService(folder.Path, true)), new AlertLogService(settings));
+    }
+
     [Fact]
     public void TriggeredRuleIsLoggedAcknowledgedAndThenSuppressed()
     {
         using var folder = new LogFolder();
         folder.Add("PlcDeviceLog_D_0001.db", "D", 100, 300, "2026-12-01 10:00:00.000");
-        var settings = new SettingsDatabaseService(folder.File("settings.db"));
-        settings.InitializeDatabase();
+        var engine = Engine(folder, out var settings);
         var rules = new AlertRuleService(settings);
         var logs = new AlertLogService(settings);
-        rules.AddRule(new AlertRule
-        {
-            RuleName = "D100上限", DeviceType = "D", DeviceAddress = "100",
-            ConditionType = ConditionType.ThresholdAbove, ThresholdValue = 250, IsEnabled = true
-        });
-        var engine = new AlertEvaluationEngine(new DeviceDataService(new DatabaseService(folder.Path, true)), logs);
+        rules.AddRule(AboveRule(250));
 
         Assert.True(Assert.Single(engine.EvaluateRules(rules.GetEnabledRules())).Triggered);
         var log = Assert.Single(logs.GetUnacknowledgedLogs());
@@ -31,6 +39,21 @@ public class AlertTests
 
         Assert.True(Assert.Single(engine.EvaluateRules(rules.GetEnabledRules())).Suppressed);
         Assert.Single(logs.GetAllLogs());
+    }
+
+    [Fact]
+    public void ZeroCooldownLogsARepeatedTriggerAgain()
+    {
+        using var folder = new LogFolder();
+        folder.Add("PlcDeviceLog_D_0001.db", "D", 100, 300, "2026-12-01 10:00:00.000");
+        var engine = Engine(folder, out var settings);
+        engine.SetCooldown(TimeSpan.Zero);
+        var rules = new AlertRuleService(settings);
+        rules.AddRule(AboveRule(250));
+
+        engine.EvaluateRules(rules.GetEnabledRules());
+        Assert.False(Assert.Single(engine.EvaluateRules(rules.GetEnabledRules())).Suppressed);
+        Assert.Equal(2, new AlertLogService(settings).GetAllLogs().Count);
     }
 
     [Fact]

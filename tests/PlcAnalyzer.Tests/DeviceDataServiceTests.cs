@@ -1,3 +1,4 @@
+using System.Data;
 using PlcAnalyzer.Database;
 using PlcAnalyzer.Services;
 
@@ -21,5 +22,18 @@ public class DeviceDataServiceTests
         Assert.Equal(7, service.GetLatestDeviceData("W", "5DC")!.Value);
         Assert.Equal(1, service.GetLatestDeviceData("M", "37")!.Value);
         Assert.Equal(0, service.GetLatestDeviceData("M", "36")!.Value);
+    }
+
+    [Fact]
+    public void InitializeSchemaCreatesTheAlertTablesInTheBitFile()
+    {
+        using var folder = new LogFolder();
+        folder.Add("PlcDeviceLog_Bit.db", "M", 0, 1, "2026-12-01 10:00:00.000");
+        var db = new DatabaseService(folder.Path, true);
+
+        db.InitializeSchema();
+
+        var tables = db.ExecuteQuery("SELECT name FROM sqlite_master WHERE type='table'", folder.File("PlcDeviceLog_Bit.db"));
+        Assert.Contains("AlertRules", tables.AsEnumerable().Select(r => (string)r["name"]));
     }
 }
