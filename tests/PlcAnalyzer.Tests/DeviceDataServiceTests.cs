@@ -36,4 +36,51 @@ public class DeviceDataServiceTests
         var tables = db.ExecuteQuery("SELECT name FROM sqlite_master WHERE type='table'", folder.File("PlcDeviceLog_Bit.db"));
         Assert.Contains("AlertRules", tables.AsEnumerable().Select(r => (string)r["name"]));
     }
+
+    [Fact]
+    public void DbFilePathsFollowTheChunkNamingAndFallBackToTheBitFile()
+    {
+        using var folder = new LogFolder();
+        folder.Add("PlcDeviceLog_X_0002.db", "X", 5000, 1, "2026-12-01 10:00:00.000");
+        folder.Add("PlcDeviceLog_M_0002.db", "M", 2500, 1, "2026-12-01 10:00:00.000");
+        var db = new DatabaseService(folder.Path, true);
+
+        Assert.Equal(folder.File("PlcDeviceLog_W_000F.db"), db.GetDbFilePath("W", 1500));
+        Assert.Equal(folder.File("PlcDeviceLog_D_0012.db"), db.GetDbFilePath("D", 1234));
+        Assert.Equal(folder.File("PlcDeviceLog_X_0002.db"), db.GetDbFilePath("X", 5000));
+        Assert.Equal(folder.File("PlcDeviceLog_M_0002.db"), db.GetDbFilePath("M", 2500));
+        Assert.Equal(folder.File("PlcDeviceLog_Bit.db"), db.GetDbFilePath("X", 0));
+        Assert.Equal(folder.File("PlcDeviceLog_Bit.db"), db.GetDbFilePath("Y", 0));
+    }
+
+    [Fact]
+    public void QueriesRunOnTheFileGuessedFromTheSql()
+    {
+        using var folder = new LogFolder();
+        folder.Add("PlcDeviceLog_D_0001.db", "D", 100, 7, "2026-12-01 10:00:00.000");
+        LoggerApi.Comment(folder.Path, "D", 100, "温度");
+        var db = new DatabaseService(folder.Path, true);
+
+        Assert.Equal(folder.File("PlcDeviceLog_D_0001.db"), db.GuessDbFileFromSql("select WordsText from plc_d"));
+        Assert.Equal("7", db.ExecuteQuery("SELECT WordsText FROM Plc_D WHERE StartAddress = 100").Rows[0][0]);
+        Assert.Equal("温度", db.ExecuteQuery("SELECT Comment FROM DeviceComments WHERE DeviceType = 'D'").Rows[0][0]);
+    }
+
+    [Fact]
+    public void HistoryChangeRateAndStatisticsUseTheTimeWindow()
+    {
+        using var folder = new LogFolder();
+        foreach (var (value, minutes) in new[] { (2, 30), (4, 20), (6, 10), (100, 120) })
+        {
+            folder.Add("PlcDeviceLog_D_0000.db", "D", 10, value, LogFolder.MinutesAgo(minutes));
+        }
+        var service = new DeviceDataService(new DatabaseService(folder.Path, true));
+
+        var history = service.GetDeviceHistory("D", "10", DateTime.Now.AddHours(-1), DateTime.Now, 2);
+        Assert.Equal(new[] { 6, 4 }, history.Select(d => d.Value));
+        Assert.Equal(200, service.GetDeviceChangeRate("D", "10", TimeSpan.FromHours(1)));
+        Assert.Null(service.GetDeviceChangeRate("D", "10", TimeSpan.FromMinutes(15)));
+        Assert.Equal((4.0, 2.0, 3), service.GetDeviceMeanAndStdDev("D", "10", 1));
+        Assert.Equal(4, service.GetDeviceMeanAndStdDev("D", "10", 3)!.Value.sampleCount);
+    }
 }

@@ -11,6 +11,9 @@ public sealed class LogFolder : IDisposable
 
     public string File(string name) => System.IO.Path.Combine(Path, name);
 
+    /// <summary>現在から指定分前の記録時刻</summary>
+    public static string MinutesAgo(double minutes) => DateTime.Now.AddMinutes(-minutes).ToString(LoggerApi.TimeFormat);
+
     /// <summary>1行を書き込む（D/W/ZRはWordsText、M/LはBits10Value、X/Y/BはBits16Value）</summary>
     public void Add(string fileName, string type, int startAddress, int value, string sampleTime) =>
         LoggerApi.Record(File(fileName), type, startAddress, value, sampleTime);

@@ -71,4 +71,48 @@ public class MergeTests
             File.Delete(settings.DatabasePath);
         }
     }
+
+    [Fact]
+    public async Task MergeCopiesTheTimeWindowOfEachTypeAndTheComments()
+    {
+        using var folder = new LogFolder();
+        folder.Add("PlcDeviceLog_D_0000.db", "D", 5, 1, "2026-12-01 09:00:00.000");
+        folder.Add("PlcDeviceLog_D_0000.db", "D", 5, 2, "2026-12-01 10:00:00.000");
+        folder.Add("PlcDeviceLog_D_0000.db", "D", 5, 3, "2026-12-01 11:00:00.000");
+        folder.Add("PlcDeviceLog_W_0000.db", "W", 0x10, 4, "2026-12-01 10:00:00.000");
+        folder.Add("PlcDeviceLog_W_0000.db", "W", 0x10, 5, "2026-12-01 12:00:00.000");
+        folder.Add("PlcDeviceLog_M_0000.db", "M", 0, 6, "2026-12-01 10:00:00.000");
+        folder.Add("PlcDeviceLog_B_0000.db", "B", 0, 7, "2026-12-01 10:00:00.000");
+        folder.Add("PlcDeviceLog_ZR_0000.db", "ZR", 0, 8, "2026-12-01 10:00:00.000");
+        LoggerApi.Comment(folder.Path, "D", 5, "温度");
+
+        var result = await Merge(folder, new MergeOptions
+        {
+            DeviceTypes = new() { "D", "W", "M", "B" },
+            StartTime = new DateTime(2026, 12, 1, 9, 30, 0),
+            EndTime = new DateTime(2026, 12, 1, 11, 30, 0)
+        });
+
+        var expected = new Dictionary<string, long> { ["Plc_D"] = 2, ["Plc_W"] = 1, ["Plc_M"] = 1, ["Plc_B"] = 1, ["DeviceComments"] = 1 };
+        Assert.Equal(expected, result.TableStats);
+        Assert.Equal(6, result.TotalRecords);
+        var output = new DatabaseService(result.OutputPath!);
+        foreach (var (table, count) in expected)
+        {
+            Assert.Equal(count, output.ExecuteQuery($"SELECT COUNT(*) FROM {table}", result.OutputPath!).Rows[0][0]);
+        }
+    }
+
+    [Fact]
+    public async Task CancelledMergeReportsItAndLeavesNoOutputFile()
+    {
+        using var folder = new LogFolder();
+        folder.Add("PlcDeviceLog_D_0000.db", "D", 5, 1, "2026-12-01 09:00:00.000");
+
+        var result = await Merge(folder, new MergeOptions(), new CancellationToken(true));
+
+        Assert.False(result.Success);
+        Assert.Equal("ユーザーによりキャンセルされました", result.ErrorMessage);
+        Assert.False(File.Exists(folder.File("merged.db")));
+    }
 }

@@ -6,6 +6,48 @@ namespace PlcAnalyzer.Tests;
 public class SearchTests
 {
     [Fact]
+    public void SearchAcrossChunkFilesWithConditionSortLimitAndComments()
+    {
+        using var folder = new LogFolder();
+        foreach (var (time, offset) in new[] { ("2026-12-01 10:00:00.000", 0), ("2026-12-01 10:00:01.000", 2) })
+        {
+            folder.Add("PlcDeviceLog_D_0001.db", "D", 150, 1 + offset, time);
+            folder.Add("PlcDeviceLog_D_0002.db", "D", 205, 2 + offset, time);
+            folder.Add("PlcDeviceLog_W_0004.db", "W", 0x1F0, 10 + offset, time);
+            folder.Add("PlcDeviceLog_W_0005.db", "W", 0x1F4, 20 + offset, time);
+        }
+        LoggerApi.Comment(folder.Path, "D", 150, "圧力");
+        LoggerApi.Comment(folder.Path, "W", 0x1F0, "速度");
+        var searchParams = new SearchParams
+        {
+            DeviceSelections =
+            {
+                new DeviceSelection { DeviceType = "D", AddressFrom = 150, AddressTo = 210 },
+                new DeviceSelection { DeviceType = "W", AddressFrom = 0x1F0, AddressTo = 0x200 }
+            },
+            StartDateTime = new DateTime(2026, 12, 1),
+            EndDateTime = new DateTime(2026, 12, 2),
+            ValueConditions = { new ValueCondition { DeviceType = "D", Address = 150, Operator = ComparisonOperator.Equals, Value = 3 } },
+            OrderByColumn = "StartAddress",
+            OrderDescending = false,
+            Limit = 3
+        };
+        var service = new QueryBuilderService(new DatabaseService(folder.Path, true));
+
+        var rows = service.ExecuteSearch(searchParams).Rows.Cast<System.Data.DataRow>()
+            .Select(r => $"{r["SampleTime"]} {r["Device"]}{r["Address"]}={r["Value"]} {r["Comment"]}");
+        Assert.Equal(new[]
+        {
+            "2026-12-01 10:00:01.000 D150=3 圧力",
+            "2026-12-01 10:00:01.000 D205=4 ",
+            "2026-12-01 10:00:01.000 W1F0=12 速度"
+        }, rows);
+        var details = service.BuildSearchSql(searchParams);
+        Assert.Contains("対象DBファイル: PlcDeviceLog_D_0001.db, PlcDeviceLog_D_0002.db", details);
+        Assert.Contains("対象DBファイル: PlcDeviceLog_W_0004.db, PlcDeviceLog_W_0005.db", details);
+    }
+
+    [Fact]
     public void ConditionsOnTwoDevicesMatchWithinTheirTimeRange()
     {
         using var folder = new LogFolder();
