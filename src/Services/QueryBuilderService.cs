@@ -362,7 +362,7 @@ namespace PlcAnalyzer.Services
                         {
                             // Uses the same text format as the local SampleTime column, so sorting
                             // and timestamp matching behave alike in both modes.
-                            var sampleTimeStr = data.Timestamp.ToString("yyyy-MM-dd HH:mm:ss");
+                            var sampleTimeStr = data.Timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff");
                             var key = $"{sampleTimeStr}_{deviceSelection.DeviceType}_{addr}";
                             
                             if (!processedTimestamps.Contains(key))

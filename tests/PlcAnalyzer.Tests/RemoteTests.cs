@@ -21,6 +21,7 @@ public sealed class LoggerApiFixture : IAsyncLifetime
         Folder.Add("PlcDeviceLog_D_0001.db", "D", 100, 300, "2026-12-01 10:00:00.000");
         Folder.Add("PlcDeviceLog_D_0001.db", "D", 101, 20, "2026-12-01 10:00:00.000");
         Folder.Add("PlcDeviceLog_D_0001.db", "D", 100, 310, "2026-12-01 10:00:05.000");
+        Folder.Add("PlcDeviceLog_D_0001.db", "D", 100, 320, "2026-12-01 10:00:05.500");
         Folder.Add("PlcDeviceLog_W_0000.db", "W", 0x10, 7, "2026-12-01 10:00:05.000");
         LoggerApi.Comment(Folder.Path, "D", 100, "温度");
         _app = LoggerApi.Create(new[] { "--folder", Folder.Path, "--api-key", "secret", "--urls", "http://127.0.0.1:0" });
@@ -87,8 +88,9 @@ public class RemoteTests : IClassFixture<LoggerApiFixture>
         var local = Rows(new QueryBuilderService(db).ExecuteSearch(searchParams));
         var remote = Rows(new QueryBuilderService(db, client, true).ExecuteSearch(searchParams));
 
-        Assert.Equal(4, local.Length);
-        Assert.Contains("2026-12-01T10:00:05 D100=310 温度", local);
+        Assert.Equal(5, local.Length);
+        Assert.Contains("2026-12-01 10:00:05.000 D100=310 温度", local);
+        Assert.Contains("2026-12-01 10:00:05.500 D100=320 温度", local);
         Assert.Equal(local, remote);
     }
 
@@ -108,10 +110,10 @@ public class RemoteTests : IClassFixture<LoggerApiFixture>
         });
 
         Assert.True(result.Triggered);
-        Assert.Equal(310, result.CurrentValue);
+        Assert.Equal(320, result.CurrentValue);
     }
 
     private static string[] Rows(DataTable table) => table.AsEnumerable()
-        .Select(r => $"{DateTime.Parse((string)r["SampleTime"]):s} {r["Device"]}{r["Address"]}={r["Value"]} {r["Comment"]}")
+        .Select(r => $"{r["SampleTime"]} {r["Device"]}{r["Address"]}={r["Value"]} {r["Comment"]}")
         .ToArray();
 }
