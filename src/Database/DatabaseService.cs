@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace PlcAnalyzer.Database
 {
@@ -201,8 +202,9 @@ namespace PlcAnalyzer.Database
         /// </summary>
         public System.Data.DataTable ExecuteQuery(string sql)
         {
-            // The file is chosen only from text found in the SQL. A query that spans several
-            // devices or chunks runs against a single file.
+            // The file is chosen only from text found in the SQL: the table name, and for W, D and
+            // ZR the first StartAddress it names. A query that spans several devices or chunks runs
+            // against a single file.
             string dbFile = GuessDbFileFromSql(sql);
             return ExecuteQuery(sql, dbFile);
         }
@@ -305,18 +307,25 @@ namespace PlcAnalyzer.Database
 
             // W, D, ZRは分割ファイルを優先（テーブル名でマッチング）
             // 注意: Plc_W と Plc_W_0000 の両形式に対応
+            // SQLにアドレス（StartAddress = 10進 / StartAddressHex = '16進'）があれば、その分割ファイルを使う
+            var addressMatch = Regex.Match(upper, @"STARTADDRESS\s*=\s*(\d{1,9})\b|STARTADDRESSHEX\s*=\s*'([0-9A-F]{1,7})'");
+            int? sqlAddress = addressMatch.Groups[1].Success ? int.Parse(addressMatch.Groups[1].Value)
+                : addressMatch.Groups[2].Success ? Convert.ToInt32(addressMatch.Groups[2].Value, 16) : null;
             if (upper.Contains("PLC_W"))
             {
+                if (sqlAddress.HasValue && File.Exists(GetDbFilePath("W", sqlAddress.Value))) return GetDbFilePath("W", sqlAddress.Value);
                 var wFiles = Directory.GetFiles(_databaseDirectory, "PlcDeviceLog_W_*.db");
                 if (wFiles.Length > 0) return wFiles[0];
             }
             else if (upper.Contains("PLC_D"))
             {
+                if (sqlAddress.HasValue && File.Exists(GetDbFilePath("D", sqlAddress.Value))) return GetDbFilePath("D", sqlAddress.Value);
                 var dFiles = Directory.GetFiles(_databaseDirectory, "PlcDeviceLog_D_*.db");
                 if (dFiles.Length > 0) return dFiles[0];
             }
             else if (upper.Contains("PLC_ZR"))
             {
+                if (sqlAddress.HasValue && File.Exists(GetDbFilePath("ZR", sqlAddress.Value))) return GetDbFilePath("ZR", sqlAddress.Value);
                 var zrFiles = Directory.GetFiles(_databaseDirectory, "PlcDeviceLog_ZR_*.db");
                 if (zrFiles.Length > 0) return zrFiles[0];
             }

@@ -32,7 +32,7 @@ namespace PlcAnalyzer.Services
                            Priority, NotificationMethod, Description, CreatedAt, UpdatedAt,
                            CombineOperator, CombinedConditionsJson, StatisticsPeriodHours, SigmaMultiplier
                     FROM AlertRules
-                    ORDER BY Priority DESC, RuleName ASC";
+                    ORDER BY CASE Priority WHEN 'Critical' THEN 3 WHEN 'High' THEN 2 WHEN 'Medium' THEN 1 ELSE 0 END DESC, RuleName ASC";
                 using (var command = new SQLiteCommand(sql, connection))
                 using (var reader = command.ExecuteReader())
                 {
@@ -61,7 +61,7 @@ namespace PlcAnalyzer.Services
                            CombineOperator, CombinedConditionsJson, StatisticsPeriodHours, SigmaMultiplier
                     FROM AlertRules
                     WHERE IsEnabled = 1
-                    ORDER BY Priority DESC, RuleName ASC";
+                    ORDER BY CASE Priority WHEN 'Critical' THEN 3 WHEN 'High' THEN 2 WHEN 'Medium' THEN 1 ELSE 0 END DESC, RuleName ASC";
                 using (var command = new SQLiteCommand(sql, connection))
                 using (var reader = command.ExecuteReader())
                 {
@@ -121,7 +121,7 @@ namespace PlcAnalyzer.Services
                            CombineOperator, CombinedConditionsJson, StatisticsPeriodHours, SigmaMultiplier
                     FROM AlertRules
                     WHERE DeviceType = @DeviceType AND DeviceAddress = @DeviceAddress
-                    ORDER BY Priority DESC";
+                    ORDER BY CASE Priority WHEN 'Critical' THEN 3 WHEN 'High' THEN 2 WHEN 'Medium' THEN 1 ELSE 0 END DESC";
                 using (var command = new SQLiteCommand(sql, connection))
                 {
                     command.Parameters.AddWithValue("@DeviceType", deviceType);

@@ -207,8 +207,9 @@ namespace PlcAnalyzer.Services
             try
             {
                 // Blocks the calling thread until the request finishes; any failure, including
-                // HTTP errors, is logged and turned into null.
-                return ExecuteQueryAsync(sql, limit, offset).GetAwaiter().GetResult();
+                // HTTP errors, is logged and turned into null. Task.Run keeps the awaits off the
+                // caller's context, so blocking from the WPF UI thread does not deadlock.
+                return Task.Run(() => ExecuteQueryAsync(sql, limit, offset)).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -319,7 +320,12 @@ namespace PlcAnalyzer.Services
                     });
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // 途中までの行を完全な履歴として返さない
+                WriteLog($"[GetDeviceHistoryAsync] 例外: {deviceType}{address} - {ex.Message}");
+                result.Clear();
+            }
 
             return result;
         }

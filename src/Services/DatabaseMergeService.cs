@@ -649,19 +649,18 @@ namespace PlcAnalyzer.Services
             if (!tables.Contains("AlertRules"))
                 return 0;
 
-            // RuleId is not selected, so the output AlertRules table assigns its own RuleId
-            // values.
-            var selectSql = @"SELECT RuleName, DeviceType, DeviceAddress, ConditionType, ThresholdValue, ThresholdValue2,
+            // RuleId is copied as it is, so the copied logs still point at their rules.
+            var selectSql = @"SELECT RuleId, RuleName, DeviceType, DeviceAddress, ConditionType, ThresholdValue, ThresholdValue2,
                                         ChangeRate, IsEnabled, Priority, NotificationMethod, Description,
                                         CombineOperator, CombinedConditionsJson, StatisticsPeriodHours, SigmaMultiplier,
                                         CreatedAt, UpdatedAt
                                  FROM AlertRules";
 
-            var insertSql = @"INSERT INTO AlertRules (RuleName, DeviceType, DeviceAddress, ConditionType, ThresholdValue, ThresholdValue2,
+            var insertSql = @"INSERT INTO AlertRules (RuleId, RuleName, DeviceType, DeviceAddress, ConditionType, ThresholdValue, ThresholdValue2,
                                         ChangeRate, IsEnabled, Priority, NotificationMethod, Description,
                                         CombineOperator, CombinedConditionsJson, StatisticsPeriodHours, SigmaMultiplier,
                                         CreatedAt, UpdatedAt)
-                                 VALUES (@RuleName, @DeviceType, @DeviceAddress, @ConditionType, @ThresholdValue, @ThresholdValue2,
+                                 VALUES (@RuleId, @RuleName, @DeviceType, @DeviceAddress, @ConditionType, @ThresholdValue, @ThresholdValue2,
                                         @ChangeRate, @IsEnabled, @Priority, @NotificationMethod, @Description,
                                         @CombineOperator, @CombinedConditionsJson, @StatisticsPeriodHours, @SigmaMultiplier,
                                         @CreatedAt, @UpdatedAt)";
@@ -677,6 +676,7 @@ namespace PlcAnalyzer.Services
             writeCmd.Transaction = tx;
 
             // パラメータを追加
+            writeCmd.Parameters.Add(new SQLiteParameter("@RuleId"));
             writeCmd.Parameters.Add(new SQLiteParameter("@RuleName"));
             writeCmd.Parameters.Add(new SQLiteParameter("@DeviceType"));
             writeCmd.Parameters.Add(new SQLiteParameter("@DeviceAddress"));
@@ -703,6 +703,7 @@ namespace PlcAnalyzer.Services
 
                     // Columns declared NOT NULL in the output schema are passed without a DBNull
                     // fallback.
+                    writeCmd.Parameters["@RuleId"].Value = reader["RuleId"];
                     writeCmd.Parameters["@RuleName"].Value = reader["RuleName"];
                     writeCmd.Parameters["@DeviceType"].Value = reader["DeviceType"];
                     writeCmd.Parameters["@DeviceAddress"].Value = reader["DeviceAddress"];
@@ -801,8 +802,7 @@ namespace PlcAnalyzer.Services
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    // RuleId is copied exactly as it is in the source, and only the rules get
-                    // newly assigned ids.
+                    // RuleId is copied exactly as it is in the source, as the rules' ids are.
                     writeCmd.Parameters["@RuleId"].Value = reader["RuleId"];
                     writeCmd.Parameters["@RuleName"].Value = reader["RuleName"];
                     writeCmd.Parameters["@DeviceType"].Value = reader["DeviceType"];

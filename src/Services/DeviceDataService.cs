@@ -398,7 +398,8 @@ namespace PlcAnalyzer.Services
             }
             catch (Exception)
             {
-                // 數據查詢失敗，不拋出
+                // 數據查詢失敗，不拋出；不把讀到一半的結果當作完整歷史返回
+                results.Clear();
             }
 
             return results;

@@ -538,10 +538,10 @@ namespace PlcAnalyzer.Services
                 // 値条件フィルタリング
                 bool skipRow = false;
                 
-                // A device that has its own value condition is kept only at the exact times that
-                // satisfied all conditions.
+                // Without a time range, a device that has its own value condition is kept only at
+                // the exact times that satisfied all conditions; with one, it uses the windows too.
                 var hasConditionForCurrentDevice = searchParams.ValueConditions.Any(c => c.DeviceType == deviceSelection.DeviceType);
-                if (hasConditionForCurrentDevice)
+                if (hasConditionForCurrentDevice && maxTimeRangeSeconds == 0)
                 {
                     if (validExactTimes != null && !validExactTimes.Contains(sampleTimeStr))
                     {
@@ -900,13 +900,17 @@ namespace PlcAnalyzer.Services
 
             // 各値条件を満たすレコードを抽出
             var matchingRecords = new HashSet<string>();
+            var conditionTimes = new List<List<DateTime>>();
             var isFirstCondition = true;
 
             foreach (var condition in searchParams.ValueConditions)
             {
                 var conditionMatches = new HashSet<string>();
 
-                foreach (DataRow row in dataTable.Rows)
+                // Like local mode, the condition's own address is fetched, whether or not it is
+                // among the selected devices.
+                var conditionSelection = new DeviceSelection { DeviceType = condition.DeviceType, AddressFrom = condition.Address, AddressTo = condition.Address };
+                foreach (DataRow row in ExecuteSearchForDeviceRemote(conditionSelection, searchParams).Rows)
                 {
                     var device = row["Device"]?.ToString() ?? "";
                     // AddressDec holds the decimal address, so it is compared directly with
@@ -938,6 +942,8 @@ namespace PlcAnalyzer.Services
                     }
                 }
 
+                conditionTimes.Add(conditionMatches.Select(DateTime.Parse).ToList());
+
                 // 最初の条件は全て、2つ目以降は交差
                 if (isFirstCondition)
                 {
@@ -951,12 +957,20 @@ namespace PlcAnalyzer.Services
                 }
             }
 
+            // 許容秒数がある場合はローカルモードと同じく、全条件を許容秒数内で満たす最初の条件の
+            // 一致時刻±最大許容秒数の範囲を有効とする
+            var maxTimeRangeSeconds = searchParams.ValueConditions.Max(c => c.TimeRangeSeconds);
+            var anchorTimes = conditionTimes[0].Where(time => Enumerable.Range(1, conditionTimes.Count - 1).All(i =>
+                conditionTimes[i].Any(t => Math.Abs((t - time).TotalSeconds) <= searchParams.ValueConditions[i].TimeRangeSeconds))).ToList();
+
             // フィルタリング
             var filteredTable = dataTable.Clone();
             foreach (DataRow row in dataTable.Rows)
             {
                 var timeStr = row["SampleTime"]?.ToString() ?? "";
-                if (matchingRecords.Contains(timeStr))
+                if (maxTimeRangeSeconds > 0
+                    ? anchorTimes.Any(anchor => Math.Abs((DateTime.Parse(timeStr) - anchor).TotalSeconds) <= maxTimeRangeSeconds)
+                    : matchingRecords.Contains(timeStr))
                 {
                     filteredTable.ImportRow(row);
                 }

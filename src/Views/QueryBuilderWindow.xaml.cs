@@ -316,6 +316,8 @@ public partial class QueryBuilderWindow : Window
 
         if (!TimeSpan.TryParse(EndTimeTextBox.Text, out var endTime))
             endTime = new TimeSpan(23, 59, 59);
+        else if (EndTimeTextBox.Text.Count(c => c == ':') == 1)
+            endTime = endTime.Add(TimeSpan.FromSeconds(59)); // 時:分のみの場合はその分の終わりまで含める
         searchParams.EndDateTime = EndDatePicker.SelectedDate!.Value.Add(endTime);
 
         // Conditions with a bad address or a non-numeric value are skipped without any message, so

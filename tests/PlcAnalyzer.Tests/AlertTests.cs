@@ -111,6 +111,15 @@ public class AlertTests
         Assert.True(rules.DeleteRule(ruleId));
         Assert.Null(rules.GetRuleById(ruleId));
         Assert.False(rules.DeleteRule(ruleId));
+
+        foreach (var priority in new[] { Priority.Medium, Priority.Critical, Priority.Low, Priority.High })
+        {
+            rules.AddRule(new AlertRule { RuleName = "優先度", DeviceType = "D", DeviceAddress = "100", Priority = priority, IsEnabled = true });
+        }
+        foreach (var list in new[] { rules.GetAllRules(), rules.GetEnabledRules(), rules.GetRulesByDevice("D", "100") })
+        {
+            Assert.Equal(new[] { Priority.Critical, Priority.High, Priority.Medium, Priority.Low }, list.Select(r => r.Priority));
+        }
     }
 
     [Fact]

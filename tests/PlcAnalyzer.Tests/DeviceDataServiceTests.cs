@@ -58,11 +58,17 @@ public class DeviceDataServiceTests
     {
         using var folder = new LogFolder();
         folder.Add("PlcDeviceLog_D_0001.db", "D", 100, 7, "2026-12-01 10:00:00.000");
+        folder.Add("PlcDeviceLog_D_0002.db", "D", 250, 8, "2026-12-01 10:00:00.000");
+        folder.Add("PlcDeviceLog_W_0000.db", "W", 0x10, 5, "2026-12-01 10:00:00.000");
+        folder.Add("PlcDeviceLog_W_0004.db", "W", 0x1F0, 6, "2026-12-01 10:00:00.000");
         LoggerApi.Comment(folder.Path, "D", 100, "温度");
         var db = new DatabaseService(folder.Path, true);
 
-        Assert.Equal(folder.File("PlcDeviceLog_D_0001.db"), db.GuessDbFileFromSql("select WordsText from plc_d"));
+        Assert.Equal(folder.File("PlcDeviceLog_D_0001.db"), db.GuessDbFileFromSql("select WordsText from plc_d where startaddress=100"));
         Assert.Equal("7", db.ExecuteQuery("SELECT WordsText FROM Plc_D WHERE StartAddress = 100").Rows[0][0]);
+        Assert.Equal("8", db.ExecuteQuery("SELECT WordsText FROM Plc_D WHERE StartAddress = 250").Rows[0][0]);
+        Assert.Equal("5", db.ExecuteQuery("SELECT WordsText FROM Plc_W WHERE StartAddressHex = '10'").Rows[0][0]);
+        Assert.Equal("6", db.ExecuteQuery("SELECT WordsText FROM Plc_W WHERE StartAddressHex = '1F0'").Rows[0][0]);
         Assert.Equal("温度", db.ExecuteQuery("SELECT Comment FROM DeviceComments WHERE DeviceType = 'D'").Rows[0][0]);
     }
 

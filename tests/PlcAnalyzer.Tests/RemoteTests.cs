@@ -66,6 +66,22 @@ public class RemoteTests : IClassFixture<LoggerApiFixture>
         Assert.Equal(2, rows.Count);
         Assert.Equal(new object[] { "101", "20" }, rows[0].ItemArray);
         Assert.Equal(new object[] { "100", "310" }, rows[1].ItemArray);
+
+        DataTable? synced = null;
+        var uiThread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+            synced = client.ExecuteQuerySync("SELECT WordsText FROM Plc_W");
+        }) { IsBackground = true };
+        uiThread.Start();
+        Assert.True(uiThread.Join(TimeSpan.FromSeconds(10)));
+        Assert.Equal("7", synced!.Rows[0][0]);
+    }
+
+    /// <summary>同期呼び出しでブロック中のUIスレッド: 投稿された継続は実行されない</summary>
+    private sealed class BlockedUiContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 
     [Fact]
@@ -92,6 +108,15 @@ public class RemoteTests : IClassFixture<LoggerApiFixture>
         Assert.Contains("2026-12-01 10:00:05.000 D100=310 温度", local);
         Assert.Contains("2026-12-01 10:00:05.500 D100=320 温度", local);
         Assert.Equal(local, remote);
+
+        searchParams.DeviceSelections.RemoveAt(0);
+        searchParams.ValueConditions.Add(new ValueCondition
+        {
+            DeviceType = "D", Address = 101, Operator = ComparisonOperator.GreaterThanOrEqual, Value = 10, TimeRangeSeconds = 6
+        });
+        local = Rows(new QueryBuilderService(db).ExecuteSearch(searchParams));
+        Assert.Equal(new[] { "2026-12-01 10:00:05.000 W10=7 " }, local);
+        Assert.Equal(local, Rows(new QueryBuilderService(db, client, true).ExecuteSearch(searchParams)));
     }
 
     [Fact]

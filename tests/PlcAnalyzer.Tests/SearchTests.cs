@@ -57,7 +57,11 @@ public class SearchTests
         folder.Add("PlcDeviceLog_M_0000.db", "M", 0, 6, "2026-12-01 10:00:10.000");
         var searchParams = new SearchParams
         {
-            DeviceSelections = { new DeviceSelection { DeviceType = "M", AddressFrom = 0, AddressTo = 9 } },
+            DeviceSelections =
+            {
+                new DeviceSelection { DeviceType = "M", AddressFrom = 0, AddressTo = 9 },
+                new DeviceSelection { DeviceType = "D", AddressFrom = 100, AddressTo = 100 }
+            },
             StartDateTime = new DateTime(2026, 12, 1),
             EndDateTime = new DateTime(2026, 12, 2),
             ValueConditions =
@@ -68,9 +72,9 @@ public class SearchTests
         };
         var service = new QueryBuilderService(new DatabaseService(folder.Path, true));
 
-        var row = Assert.Single(service.ExecuteSearch(searchParams).Rows.Cast<System.Data.DataRow>());
-        Assert.Equal("2026-12-01 10:00:01.000", row["SampleTime"]);
-        Assert.Equal("5", row["Value"]);
+        var rows = service.ExecuteSearch(searchParams).Rows.Cast<System.Data.DataRow>()
+            .Select(r => $"{r["SampleTime"]} {r["Device"]}{r["Address"]}={r["Value"]}");
+        Assert.Equal(new[] { "2026-12-01 10:00:01.000 M0=5", "2026-12-01 10:00:00.000 D100=260" }, rows);
         Assert.Contains("  D100 ≥ 250 (±2秒以内)", service.BuildSearchSql(searchParams));
     }
 }
