@@ -590,9 +590,9 @@ namespace PlcAnalyzer.Database
             connection.Open();
 
             // ロック競合時の待機時間を設定
-            using (var wal = new SQLiteCommand("PRAGMA busy_timeout=5000;", connection))
+            using (var busyTimeout = new SQLiteCommand("PRAGMA busy_timeout=5000;", connection))
             {
-                wal.ExecuteNonQuery();
+                busyTimeout.ExecuteNonQuery();
             }
 
             using var command = new SQLiteCommand(sql, connection);

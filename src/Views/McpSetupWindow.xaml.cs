@@ -468,9 +468,8 @@ namespace PlcAnalyzer.Views {
                 // Only the first merged dictionary whose Source contains "DarkTheme" is removed
                 // and remembered. Failures are ignored, so the window still opens without the
                 // theme change.
-                var darkTheme = System.Linq.Enumerable.FirstOrDefault<ResourceDictionary>(System.Windows.Application.Current.Resources.MergedDictionaries, (System.Func<ResourceDictionary, bool>)(d => {
-                    return d.Source != null && d.Source.OriginalString.Contains("DarkTheme");
-                }));
+                var darkTheme = Application.Current.Resources.MergedDictionaries.FirstOrDefault(
+                    d => d.Source != null && d.Source.OriginalString.Contains("DarkTheme"));
                 if (darkTheme != null) {
                     _removedDarkTheme = darkTheme;
                     System.Windows.Application.Current.Resources.MergedDictionaries.Remove(darkTheme);
